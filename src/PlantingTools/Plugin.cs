@@ -15,6 +15,7 @@ using static Character;
 namespace PlantingTools;
 
 /// <summary>Plants a grid of plants with each click of the cultivator.</summary>
+[BepInPlugin("fentetor.valheim.plantingtools", "Planting Tools", "1.0.0")]
 public class Plugin : FentetorModule
 {
   internal static ManualLogSource Log;
