@@ -66,7 +66,8 @@ static class Show
     {
       var piece = prefab.GetComponent<Piece>();
       var cost = string.Join(", ", piece.m_resources.Select(r => $"{words.Localize(r.m_resItem.m_itemData.m_shared.m_name)} x{r.m_amount}"));
-      Print($"piece: {prefab.name} \"{words.Localize(piece.m_name)}\": {cost}. {words.Localize(piece.m_description)}");
+      var target = piece.m_primaryTarget || piece.m_randomTarget ? " Enemies go for it." : "";
+      Print($"piece: {prefab.name} \"{words.Localize(piece.m_name)}\": {cost}. {words.Localize(piece.m_description)}{target}");
     }
   }
 

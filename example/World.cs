@@ -201,7 +201,7 @@ static class World
     piece.m_description = piece.m_name + "_desc";
     piece.m_resources = [new Piece.Requirement { m_resItem = seeds, m_amount = 1 }];
     piece.m_groundOnly = true;
-    piece.m_cultivatedGroundOnly = crop;
+    piece.m_cultivatedGroundOnly = piece.m_randomTarget = crop;
     piece.m_icon = seeds.m_itemData.GetIcon();
     Localization.instance.AddWord(piece.m_name[1..], word);
     Localization.instance.AddWord(piece.m_name[1..] + "_desc", crop ? "Plant on cultivated ground." : "Grows into a tree.");

@@ -175,7 +175,7 @@ internal static class Picking
 		{
 			foreach (Piece.Requirement r in cost)
 			{
-				if (r.m_resItem == null || r.m_amount <= 0) continue;
+				if (r.m_resItem == null || r.m_amount <= 0 || !r.m_recover) continue;
 				Object.Instantiate(r.m_resItem.gameObject, position, Quaternion.identity)
 					.GetComponent<ItemDrop>()?.SetStack(r.m_amount);
 			}

@@ -79,15 +79,16 @@ public class PieceTable : MonoBehaviour
     public List<GameObject> m_pieces = [];
     public Skills.SkillType m_skill = Skills.SkillType.Farming;
     public bool m_canRemovePieces;
-    GameObject _selected;
+    /// <summary>The selection is a place in the list, as the game keeps it: a piece made anew there stays selected.</summary>
+    int _selected = -1;
 
-    public GameObject GetSelectedPrefab() => _selected != null && m_pieces.Contains(_selected) ? _selected : null;
+    public GameObject GetSelectedPrefab() => _selected >= 0 && _selected < m_pieces.Count ? m_pieces[_selected] : null;
     public Piece GetSelectedPiece() => GetSelectedPrefab()?.GetComponent<Piece>();
 
     public bool SetSelected(string prefab)
     {
-        _selected = m_pieces.FirstOrDefault(p => p != null && p.name == prefab);
-        return _selected != null;
+        _selected = m_pieces.FindIndex(p => p != null && p.name == prefab);
+        return _selected >= 0;
     }
 }
 
