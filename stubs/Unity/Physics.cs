@@ -187,12 +187,12 @@ namespace UnityEngine
             return n;
         }
 
-        /// <summary>Every collider the ray meets within the distance, in no set order.</summary>
+        /// <summary>Every collider the ray meets within the distance, in no set order; as in Unity, not one the ray starts in.</summary>
         static IEnumerable<RaycastHit> Hits(Vector3 origin, Vector3 direction, float maxDistance, int layerMask)
         {
             direction = direction.normalized;
             foreach (var c in Collider.All.ToList())
-                if (c.Live(layerMask) && c.Ray(origin, direction, out var d) && d <= maxDistance)
+                if (c.Live(layerMask) && c.Distance(origin) > 0f && c.Ray(origin, direction, out var d) && d <= maxDistance)
                     yield return new RaycastHit { collider = c, distance = d, point = origin + direction * d };
         }
 
