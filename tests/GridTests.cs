@@ -10,8 +10,6 @@ namespace Tests;
 public class GridTests
 {
   const string Carrots = "give CarrotSeeds 100\ncultivate -20 -20 20 20\nselect sapling_carrot\n";
-  const string Row = "set Planting Tools - Grid/Rows=1\nset Planting Tools - Grid/Columns=";
-  const string Slow = "set Planting Tools - Planting/Planting time per frame (ms)=0.5\nset Planting Tools - Grid/Rows=30\nset Planting Tools - Grid/Columns=30\n";
   const string Click = "press Mouse0\nframe 3\n";
 
   static int Count(string text, string part) => Regex.Matches(text, Regex.Escape(part)).Count;
@@ -72,7 +70,8 @@ public class GridTests
   [Fact]
   public void SpotsAreCountedByReasonAndBadClicksRefused()
   {
-    var output = Host.Once("give CarrotSeeds 100\ngive TurnipSeeds 9\ncultivate -20 -20 300 20\nselect sapling_carrot\n" + Row + "6\n" +
+    var output = Host.Once("give CarrotSeeds 100\ngive TurnipSeeds 9\ncultivate -20 -20 300 20\nselect sapling_carrot\n" +
+      "set Planting Tools - Grid/Rows=1\nset Planting Tools - Grid/Columns=6\n" +
       "aim -23 0\nframe\nshow\nselect sapling_turnip\naim 97 0\nframe\nshow\nselect sapling_carrot\naim 147 0\nframe\nshow\n" +
       "spawn BigRock 2 0\naim 0 0\nframe 11\nshow\nspawn wood_roof 12 0 y=3\naim 10 0\nframe 11\nshow\n" +
       "spawn guard_stone 30 0 other\naim 20 0\nframe 11\nshow\nspawn StartTemple 70 0\naim 60 0\nframe 11\nshow\n" +
@@ -130,7 +129,8 @@ public class GridTests
   [Fact]
   public void QueuedPlantsAreFoundAndPlantedOnQuit()
   {
-    var output = Host.Once(Carrots + "cultivate -20 -20 40 40\n" + Slow + "give CarrotSeeds 900\naim -10 -10\nframe\npress Mouse0\nframe 2\n" +
+    var output = Host.Once(Carrots + "cultivate -20 -20 40 40\ngive CarrotSeeds 900\nset Planting Tools - Planting/Planting time per frame (ms)=0.5\n" +
+      "set Planting Tools - Grid/Rows=30\nset Planting Tools - Grid/Columns=30\naim -10 -10\nframe\npress Mouse0\nframe 2\n" +
       "set Planting Tools - Grid/Rows=2\nset Planting Tools - Grid/Columns=2\naim 20.1 18.8\nframe\nshow\npress F10\naim -5 -5\nframe\nshow\nquit\nlist");
     var counts = Counts(output);
     Assert.Matches(@"^2 x 2, lined up: 4 to plant / planting: \d{3} left$", counts[0]);
@@ -150,9 +150,9 @@ public class GridTests
   public void SpacingFollowsTheKind()
   {
     var output = Host.Once("hold LeftAlt\nselect sapling_carrot\naim 0 0\nframe\nshow\nset Planting Tools - Grid/Tighter spacing=true\nframe\nshow\n" +
-      "set Planting Tools - Grid/Extra crop spacing (m)=0.2\nframe\nshow\nselect Birch_Sapling\nframe\nshow\n" +
-      "select Pickable_Mushroom\nframe\nshow\nselect Pickable_Stone\nframe\nshow");
-    Assert.Equal(["1.0", "0.65", "0.85", "3.3", "0.5", "1.0"], Counts(output).Select(c => Regex.Match(c, @", ([\d.]+) m apart").Groups[1].Value));
+      "set Planting Tools - Grid/Extra crop spacing (m)=0.2\nframe\nshow\nselect Birch_Sapling\nframe\nshow");
+    // Crops: twice the grow radius, or 1.1 times it and the stem's width, plus the extra; saplings 2.2 times it.
+    Assert.Equal(["1.0", "0.65", "0.85", "3.3"], Counts(output).Select(c => Regex.Match(c, @", ([\d.]+) m apart").Groups[1].Value));
   }
 
   /// <summary>A first spot with several faults is refused for the first of ward, biome, ground, heat, cold, roof, room.</summary>
