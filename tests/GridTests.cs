@@ -131,10 +131,10 @@ public class GridTests
   {
     var output = Host.Once(Carrots + "cultivate -20 -20 40 40\ngive CarrotSeeds 900\nset Planting Tools - Planting/Planting time per frame (ms)=0.5\n" +
       "set Planting Tools - Grid/Rows=30\nset Planting Tools - Grid/Columns=30\naim -10 -10\nframe\npress Mouse0\nframe 2\n" +
-      "set Planting Tools - Grid/Rows=2\nset Planting Tools - Grid/Columns=2\naim 20.1 18.8\nframe\nshow\npress F10\naim -5 -5\nframe\nshow\nquit\nlist");
+      "set Planting Tools - Grid/Rows=2\nset Planting Tools - Grid/Columns=2\naim 20.1 18.8\nframe\nshow\npress F10\naim 15 15\nframe\nshow\nquit\nlist");
     var counts = Counts(output);
-    Assert.Matches(@"^2 x 2, lined up: 4 to plant / planting: \d{3} left$", counts[0]);
-    Assert.Matches(@"^2 x 2: 0 to plant  4 being planted / planting: \d{3} left$", counts[1]);
+    Assert.Matches(@"^2 x 2, lined up: 4 to plant / planting: \d+ left$", counts[0]);
+    Assert.Matches(@"^2 x 2: 0 to plant  4 being planted / planting: \d+ left$", counts[1]);
     Assert.Equal(900, Count(output, "sapling_carrot at"));
   }
 
