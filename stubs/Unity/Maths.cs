@@ -23,7 +23,6 @@ namespace UnityEngine
         public static Vector3 zero => new(0, 0, 0);
         public static Vector3 one => new(1, 1, 1);
         public static Vector3 up => new(0, 1, 0);
-        public static Vector3 down => new(0, -1, 0);
         public static Vector3 forward => new(0, 0, 1);
         public static Vector3 right => new(1, 0, 0);
 
@@ -112,7 +111,6 @@ namespace UnityEngine
         public Vector3 lossyScale =>
             N.Matrix4x4.Decompose(_m, out var s, out _, out _) ? Vector3.From(s) : Vector3.zero;
 
-        public Vector3 position => new(_m.M41, _m.M42, _m.M43);
     }
 
     public struct Color
@@ -134,18 +132,14 @@ namespace UnityEngine
 
     public static class Mathf
     {
-        public const float PI = MathF.PI;
-        public const float Deg2Rad = PI / 180f;
-        public const float Rad2Deg = 180f / PI;
+        public const float Deg2Rad = MathF.PI / 180f;
+        public const float Rad2Deg = 180f / MathF.PI;
         public static float Min(float a, float b) => Math.Min(a, b);
         public static int Min(int a, int b) => Math.Min(a, b);
         public static float Max(float a, float b) => Math.Max(a, b);
         public static int Max(int a, int b) => Math.Max(a, b);
         public static int Max(params int[] values) => values.Length == 0 ? 0 : System.Linq.Enumerable.Max(values);
         public static float Abs(float f) => Math.Abs(f);
-        public static float Sqrt(float f) => MathF.Sqrt(f);
-        public static float Clamp(float v, float min, float max) => Math.Clamp(v, min, max);
-        public static float Clamp01(float v) => Math.Clamp(v, 0f, 1f);
         public static float Round(float f) => MathF.Round(f);
         public static int RoundToInt(float f) => (int)MathF.Round(f);
         public static int FloorToInt(float f) => (int)MathF.Floor(f);

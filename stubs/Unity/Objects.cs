@@ -283,11 +283,9 @@ namespace UnityEngine
 
         public void InvokeRepeating(string methodName, float time, float repeatRate) =>
             Engine.Invokes.Add(new Engine.Invoke { Target = this, Method = methodName, Next = Time.time + time, Rate = repeatRate });
-
-        public void CancelInvoke() => Engine.Invokes.RemoveAll(i => i.Target == this);
     }
 
-    public class Transform : Component, IEnumerable
+    public class Transform : Component
     {
         internal readonly List<Transform> children = [];
         Transform _parent;
@@ -297,10 +295,7 @@ namespace UnityEngine
 
         public Transform parent { get => _parent; set => SetParent(value, true); }
         public Transform root => _parent == null ? this : _parent.root;
-        public int childCount => children.Count;
-        public Transform GetChild(int index) => children[index];
         public Transform Find(string n) => children.FirstOrDefault(c => c.name == n);
-        public IEnumerator GetEnumerator() => children.ToList().GetEnumerator();
 
         public void SetParent(Transform parent, bool worldPositionStays)
         {
@@ -346,7 +341,6 @@ namespace UnityEngine
         public static float time { get; internal set; }
         public static float unscaledTime => time;
         public static float deltaTime { get; internal set; }
-        public static int frameCount { get; internal set; }
     }
 
     public static class Debug
@@ -376,7 +370,6 @@ namespace UnityEngine
         {
             Time.deltaTime = seconds;
             Time.time += seconds;
-            Time.frameCount++;
             Graphics.Drawn.Clear();
             foreach (var b in Running())
                 if (!b.started)

@@ -81,9 +81,7 @@ namespace UnityEngine
 
     public class LODGroup : Component
     {
-        LOD[] _lods = [];
-        public LOD[] GetLODs() => _lods;
-        public void SetLODs(LOD[] lods) => _lods = lods;
+        public LOD[] GetLODs() => [];
     }
 
     public struct RenderParams
@@ -126,7 +124,7 @@ namespace UnityEngine
 
 namespace UnityEngine.Rendering
 {
-    public enum ShadowCastingMode { Off, On, TwoSided, ShadowsOnly }
+    public enum ShadowCastingMode { Off, On }
 }
 
 namespace UnityEngine.UI
