@@ -50,6 +50,8 @@ static class Show
         text += " " + plant.m_status;
       if (go.GetComponent<ItemDrop>() is { } item)
         text += " x" + item.m_itemData.m_stack;
+      if (go.GetComponent<Container>() is { } chest)
+        text += " holds: " + string.Join(", ", chest.GetInventory().GetAllItems().Select(i => $"{Localization.instance.Localize(i.m_shared.m_name)} {i.m_stack}"));
       if (go.GetComponent<StaticPhysics>() is { m_fall: false })
         text += " stays";
       if (go.transform.localScale != Vector3.one)

@@ -244,6 +244,7 @@ public class Beehive : MonoBehaviour, Interactable, Hoverable
     {
         m_nview = GetComponent<ZNetView>();
         if (m_nview == null || !m_nview.IsValid()) return;
+        if (m_nview.GetZDO().GetLong(ZDOVars.s_lastTime) == 0) m_nview.GetZDO().Set(ZDOVars.s_lastTime, ZNet.instance.GetTime().Ticks);
         InvokeRepeating(nameof(UpdateBees), 0f, 10f);
     }
 
