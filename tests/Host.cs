@@ -1,6 +1,9 @@
 using System.Diagnostics;
 using System.IO;
 
+// Some tests call the plugins in this process, over the stand-ins' shared statics: the tests run one at a time.
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
+
 namespace Tests;
 
 /// <summary>A working folder for the example: settings files put in before a start, and runs of a script.</summary>
