@@ -98,7 +98,7 @@ static class Program
         Set(command[4..]);
         break;
       case "select":
-        var cultivator = player.GetInventory().GetAllItems().First(i => i.m_shared.m_name == "$item_cultivator");
+        var cultivator = World.Cultivator;
         if (player.GetRightItem() != cultivator)
           player.EquipItem(cultivator);
         if (!player.m_buildPieces.SetSelected(words[1]))

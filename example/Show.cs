@@ -64,7 +64,7 @@ static class Show
   public static void Pieces()
   {
     var words = Localization.instance;
-    foreach (var prefab in World.Player.GetInventory().GetAllItems().First(i => i.m_shared.m_name == "$item_cultivator").m_shared.m_buildPieces.m_pieces)
+    foreach (var prefab in World.Cultivator.m_shared.m_buildPieces.m_pieces)
     {
       var piece = prefab.GetComponent<Piece>();
       var cost = string.Join(", ", piece.m_resources.Select(r => $"{words.Localize(r.m_resItem.m_itemData.m_shared.m_name)} x{r.m_amount}"));

@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Linq;
 using UnityEngine;
 using UnityEngine.UI;
 
@@ -23,6 +24,9 @@ static class World
 
   public static Heightmap Ground;
   public static Player Player;
+
+  /// <summary>The cultivator in the player's bag.</summary>
+  public static ItemDrop.ItemData Cultivator => Player.GetInventory().GetAllItems().First(i => i.m_shared.m_name == "$item_cultivator");
 
   public static void Build()
   {

@@ -253,7 +253,7 @@ public class Beehive : MonoBehaviour, Interactable, Hoverable
     {
         var zdo = m_nview.GetZDO();
         var now = ZNet.instance.GetTime().Ticks;
-        var last = zdo.GetLong(ZDOVars.s_lastTime, now);
+        var last = zdo.GetLong(ZDOVars.s_lastTime);
         var product = zdo.GetFloat(ZDOVars.s_product) + (float)TimeSpan.FromTicks(now - last).TotalSeconds;
         var level = GetHoneyLevel();
         for (; product >= m_secPerUnit && level < m_maxHoney; product -= m_secPerUnit) level++;

@@ -29,9 +29,9 @@ namespace UnityEngine
         public override bool Equals(object other) => ReferenceEquals(this, other);
         public override int GetHashCode() => id;
 
-        public static T Instantiate<T>(T original) where T : Object => Copy(original, null, null, null);
-        public static T Instantiate<T>(T original, Transform parent) where T : Object => Copy(original, parent, null, null);
-        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object =>
+        public static GameObject Instantiate(GameObject original) => Copy(original, null, null, null);
+        public static GameObject Instantiate(GameObject original, Transform parent) => Copy(original, parent, null, null);
+        public static GameObject Instantiate(GameObject original, Vector3 position, Quaternion rotation) =>
             Copy(original, null, position, rotation);
 
         public static void Destroy(Object o)
@@ -57,15 +57,8 @@ namespace UnityEngine
             GameObject.All.Where(g => g.activeInHierarchy).SelectMany(g => g.components.OfType<T>()).ToArray();
 
         /// <summary>Clones a whole hierarchy: references inside it point to the copies, as in Unity.</summary>
-        static T Copy<T>(T original, Transform parent, Vector3? position, Quaternion? rotation) where T : Object
+        static GameObject Copy(GameObject source, Transform parent, Vector3? position, Quaternion? rotation)
         {
-            if (original is not GameObject && original is not Component)
-            {
-                var plain = (Object)original.MemberwiseClone();
-                plain.id = ++_ids;
-                return (T)plain;
-            }
-            var source = original as GameObject ?? ((Component)(object)original).gameObject;
             var map = new Dictionary<object, object>(ReferenceEqualityComparer.Instance);
             var copy = Tree(source, map);
             foreach (var c in map.Values.OfType<Component>().ToList()) Fix(c, map);
@@ -75,7 +68,7 @@ namespace UnityEngine
             if (position.HasValue) t.position = position.Value;
             if (rotation.HasValue) t.rotation = rotation.Value;
             if (copy.activeInHierarchy) copy.Wake();
-            return original is GameObject ? (T)(object)copy : (T)map[original];
+            return copy;
         }
 
         static GameObject Tree(GameObject source, Dictionary<object, object> map)

@@ -47,7 +47,14 @@ namespace UnityEngine
         internal bool Live(int mask) => enabled && !destroyed && (mask & 1 << gameObject.layer) != 0 && gameObject.activeInHierarchy;
         internal abstract float Distance(Vector3 p);
         internal abstract bool Ray(Vector3 origin, Vector3 direction, out float distance);
-        protected float Scale => Math.Max(Math.Abs(transform.lossyScale.x), Math.Max(Math.Abs(transform.lossyScale.y), Math.Abs(transform.lossyScale.z)));
+        protected float Scale
+        {
+            get
+            {
+                var s = transform.lossyScale;
+                return Math.Max(Math.Abs(s.x), Math.Max(Math.Abs(s.y), Math.Abs(s.z)));
+            }
+        }
         protected Vector3 World(Vector3 local) => transform.localToWorldMatrix.MultiplyPoint3x4(local);
     }
 
