@@ -177,7 +177,6 @@ public class Player : Humanoid
     public float m_scrollCurrAmount, m_lastHoverInteractTime, m_maxPlaceDistance = 8f, m_stamina = 100f;
     public bool m_noPlacementCost;
     public Skills m_skills = new();
-    GameObject _hovering;
 
     void Awake() => m_localPlayer ??= this;
 
@@ -190,14 +189,14 @@ public class Player : Humanoid
     void Update()
     {
         if (this != m_localPlayer) return;
-        _hovering = FindHoverObject();
+        var hovering = ZInput.GetKey(KeyCode.E) ? FindHoverObject() : null;
         if (InPlaceMode())
         {
             UpdatePlacementGhost(false);
             UpdatePlacement(true, Time.deltaTime);
         }
-        if (_hovering != null && (ZInput.GetKeyDown(KeyCode.E) || ZInput.GetKey(KeyCode.E)))
-            Interact(_hovering, !ZInput.GetKeyDown(KeyCode.E), false);
+        if (hovering != null)
+            Interact(hovering, !ZInput.GetKeyDown(KeyCode.E), false);
     }
 
     public long GetPlayerID() => Game.instance.GetPlayerProfile().GetPlayerID();
