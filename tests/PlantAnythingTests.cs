@@ -144,7 +144,7 @@ public class PlantAnythingTests
   {
     var output = Run("give Dandelion 1\nselect Pickable_Dandelion\naim 0 0\nframe\npress Mouse0\nframe\nspawn Pickable_Dandelion 3 0\n" +
                      "spawn Pickable_Branch 6 0\naim 0 0\npress E\nframe\naim 3 0\npress E\nframe\naim 6 0\npress E\nframe\nlist\n" +
-                     "reload\nlist\nwait 245\nlist");
+                     "reload\nlist\nwait 245\nlist\naim 0 0\npress E\nframe\nset Plant Anything - Display/Picked flowers visible=false\nwait 245\nlist");
     foreach (var list in new[] { After(output, "list"), After(output, "list", 1) })
     {
       Assert.Contains("Pickable_Dandelion at (0.00, 0.00, -0.00) by me picked shown at 0.35", list);
@@ -154,6 +154,8 @@ public class PlantAnythingTests
     var back = After(output, "list", 2);
     Assert.Contains("Pickable_Dandelion at (0.00, 0.00, -0.00) by me shown at 1", back);
     Assert.Contains("Pickable_Branch at (6.00, 0.00, 0.00)\n", back);
+    // Picked again, shown small; the setting off before it is back: it comes back full size.
+    Assert.Contains("Pickable_Dandelion at (0.00, 0.00, -0.00) by me shown at 1", After(output, "list", 3));
   }
 
   [Fact]

@@ -58,7 +58,7 @@ internal static class Picking
 			return;
 		}
 
-		if (!Plugin.PickedVisible.Value || !Plantables.IsFlower(name) || pickable.m_hideWhenPicked == null ||
+		if (!Plantables.IsFlower(name) || pickable.m_hideWhenPicked == null ||
 			!Planted(pickable.m_nview))
 		{
 			return;
@@ -66,7 +66,7 @@ internal static class Picking
 
 		Transform t = pickable.m_hideWhenPicked.transform;
 		// A pickable with m_enabled 0 is treated as not picked, so its full size is restored.
-		if (pickable.m_picked && pickable.m_enabled != 0)
+		if (Plugin.PickedVisible.Value && pickable.m_picked && pickable.m_enabled != 0)
 		{
 			// The full scale is stored only the first time, so picking again does not shrink an
 			// already shrunk size.
