@@ -48,6 +48,8 @@ static class Show
       }
       if (go.GetComponent<Plant>() is { } plant)
         text += " " + plant.m_status;
+      if (go.GetComponent<Piece>() is { } piece && (piece.m_primaryTarget || piece.m_randomTarget))
+        text += " enemies go for it";
       if (go.GetComponent<ItemDrop>() is { } item)
         text += " x" + item.m_itemData.m_stack;
       if (go.GetComponent<Container>() is { } chest)

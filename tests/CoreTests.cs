@@ -94,16 +94,17 @@ public class CoreTests
     var host = new Host();
     host.Put(World, "## Plugin GUID: fentetor.valheim.world\n\n[Planting Tools - Grid]\n# Rows = 9\nRows = 6\nColumns=9\nTighter spacing = true\n"
       + "\n[Planting Tools - Harvest]\nReplant key = Alt\nHarvest key = RightAlt\nHarvest radius (m) = 50\n"
-      + "\n[Planting Tools - Keys]\nSize keys modifier = LeftShift\nMouse wheel modifier = Space\n\n[World - General]\nColumns = 8\n");
-    // Rows, Tighter spacing, Harvest key, Harvest radius, Size keys modifier.
-    Assert.Contains("Copied 5 setting(s) from World and Performance.", host.Run(""));
+      + "\n[Planting Tools - Keys]\nSize keys modifier = LeftShift\nMouse wheel modifier = Space\n\n[World - General]\nColumns = 8\n"
+      + "\n[Planting Tools - Bush spacing]\nRaspberryBush = 3\n");
+    // Rows, Tighter spacing, Harvest key, Harvest radius, Size keys modifier, a bush's spacing not bound yet.
+    Assert.Contains("Copied 6 setting(s) from World and Performance.", host.Run(""));
     var expected = new Dictionary<string, string>
     {
       // Comments skipped; only " = " splits, so "Columns=9" is not taken, nor another section's Columns.
       ["Rows"] = "6", ["Columns"] = "2", ["Tighter spacing"] = "true",
       // The replant key not copied, modifiers by their ending, an unknown one skipped, a value out of range clamped.
       ["Replant key"] = "Ctrl", ["Harvest key"] = "Alt", ["Size keys modifier"] = "Shift", ["Mouse wheel modifier"] = "Ctrl",
-      ["Harvest radius (m)"] = "20",
+      ["Harvest radius (m)"] = "20", ["RaspberryBush"] = "3",
     };
     foreach (var (key, value) in expected)
       Assert.True(Value(host, key) == value, $"{key} = {Value(host, key)}, expected {value}");

@@ -168,9 +168,18 @@ namespace Tests
         press Mouse0
         frame 4
         list 3 -6 0.1
+        set Plant Anything - Plants/Cost=2
+        give Raspberry 7
+        spawn piece_chest_wood -10 6 other
+        stock -10 6 Raspberry 10
+        select RaspberryBush
+        aim -10 10
+        press Mouse0
+        frame 4
+        show
         """);
       var lists = Parts(output, "list");
-      Assert.DoesNotContain("Seeds for", output);
+      Assert.Single(Regex.Matches(output, "Seeds for"));
       Assert.Equal(4, Saplings(lists[0]));
       Assert.DoesNotContain("(0.00, 0.00, -6.00) by me holds: Carrot", lists[0]);
       foreach (var chest in new[] { "(0.00, 0.00, -10.00) by me holds: Carrot seeds 4",
@@ -178,6 +187,9 @@ namespace Tests
                  "(0.00, 0.00, -30.00) by me holds: Carrot seeds 7" })
         Assert.Contains(chest, lists[0]);
       Assert.Contains("holds: Carrot seeds 6", lists[1]);
+      // Only the bushes are short. A bush costs 2; the claimed chest gives nothing, and the seed left over from the bag's 5 goes back.
+      Assert.Contains("Seeds for 3 of 4 plants", output);
+      Assert.Contains("bag: Cultivator 1, Raspberries 1", output);
     }
 
     [Fact]

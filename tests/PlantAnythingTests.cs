@@ -83,6 +83,7 @@ public class PlantAnythingTests
     Assert.Contains("sapling_carrot at (0.00, 0.00, 0.00) by me Healthy", list);
     Assert.Contains("sapling_carrot at (10.00, 0.00, 0.00) by me NotEnoughSpace", list);
     Assert.Contains("Birch_Sapling at (30.00, 0.00, 0.00) by me NotEnoughSpace", list);
+    Assert.DoesNotContain("enemies go for it", list);
     Assert.Contains("piece: sapling_carrot \"Carrot seedling\": Carrot seeds x1. Plant on cultivated ground.\n", output);
     // Not cultivated there: placed all the same.
     Assert.Contains("sapling_carrot at (0.00, 0.00, 20.00) by me", output);

@@ -712,6 +712,13 @@ namespace PlantAnything
                 plant.m_growTimeMax = prefab.m_growTimeMax;
                 plant.m_growRadius = prefab.m_growRadius;
                 plant.m_needCultivatedGround = prefab.m_needCultivatedGround;
+                // Enemies read whether to go for it from the placed piece.
+                Piece piece = plant.GetComponent<Piece>(), piecePrefab = prefab.GetComponent<Piece>();
+                if (piece != null && piecePrefab != null)
+                {
+                    piece.m_primaryTarget = piecePrefab.m_primaryTarget;
+                    piece.m_randomTarget = piecePrefab.m_randomTarget;
+                }
             }
         }
     }

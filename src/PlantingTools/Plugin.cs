@@ -568,14 +568,19 @@ public class Plugin : FentetorModule
   /// <summary>Takes the seeds for n plants; returns how many plants were paid for.</summary>
   internal static int Pay(Player player, Kind kind, int n)
   {
+    var taken = new Dictionary<Piece.Requirement, int>();
     foreach (var resource in kind.Piece.m_resources)
       if (resource.m_resItem != null && resource.m_amount > 0)
       {
-        var taken = Seeds.Take(player, resource.m_resItem.m_itemData.m_shared.m_name, resource.m_amount * n);
+        taken[resource] = Seeds.Take(player, resource.m_resItem.m_itemData.m_shared.m_name, resource.m_amount * n);
         // Each resource can only lower n, so the result is the fewest plants any one resource paid
         // for.
-        n = Mathf.Min(n, taken / resource.m_amount);
+        n = Mathf.Min(n, taken[resource] / resource.m_amount);
       }
+    // What was taken beyond the plants paid for, as when a chest counted is claimed and skipped, goes into the bag.
+    foreach (var (resource, count) in taken)
+      if (count > resource.m_amount * n)
+        player.GetInventory().AddItem(resource.m_resItem.gameObject, count - resource.m_amount * n);
     return n;
   }
 
@@ -773,6 +778,10 @@ public class Plugin : FentetorModule
       if (lines.Count == 0)
         return;
       var copied = 0;
+      // Bush spacings are bound only when their kind is first tried, so they are bound here to be matched.
+      foreach (var key in lines.Keys)
+        if (key.StartsWith("Planting Tools - Bush spacing\n"))
+          Bush(key.Substring(key.IndexOf('\n') + 1), null);
       foreach (var entry in Config.File)
         if (lines.TryGetValue(entry.Key.Section + "\n" + entry.Key.Key, out var value))
         {
