@@ -88,7 +88,8 @@ static class Program
         break;
       case "stock":
         var chest = Object.FindObjectsByType<Container>(FindObjectsSortMode.None)
-          .OrderBy(c => Utils.DistanceXZ(c.transform.position, new Vector3(F(1), 0f, F(2)))).First();
+          .OrderBy(c => Utils.DistanceXZ(c.transform.position, new Vector3(F(1), 0f, F(2)))).FirstOrDefault()
+          ?? throw new ArgumentException($"no chest at {words[1]} {words[2]}");
         chest.GetInventory().AddItem(ItemPrefab(words[3]), Count(4));
         break;
       case "cultivate":

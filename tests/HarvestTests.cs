@@ -148,6 +148,7 @@ namespace Tests
     {
       var output = Host.Once(Field + """
         give CarrotSeeds 1
+        stock 0 -6 CarrotSeeds 2
         spawn piece_chest_wood 0 -6 planted
         stock 0 -6 CarrotSeeds 2
         spawn piece_chest_wood 0 -10 planted
@@ -179,6 +180,7 @@ namespace Tests
         show
         """);
       var lists = Parts(output, "list");
+      Assert.Contains("error: no chest at 0 -6", output);
       Assert.Single(Regex.Matches(output, "Seeds for"));
       Assert.Equal(4, Saplings(lists[0]));
       Assert.DoesNotContain("(0.00, 0.00, -6.00) by me holds: Carrot", lists[0]);
