@@ -10,7 +10,7 @@ internal static class Growing
 	/// <summary>
 	/// A stable hash, so every peer reads and writes the same ZDO key.
 	/// </summary>
-	private static readonly int Anywhere = StringExtensionMethods.GetStableHashCode(Key);
+	private static readonly int Anywhere = Key.GetStableHashCode();
 
 	/// <summary>
 	/// With the settings off, plants grow under a roof and without free space around
@@ -109,7 +109,7 @@ internal static class Growing
 	/// sees a stale plant.
 	/// </summary>
 	[HarmonyPatch(typeof(Plant), nameof(Plant.Grow)), HarmonyPrefix]
-	private static void Growing0(Plant __instance) => _growing = __instance;
+	private static void Grows(Plant __instance) => _growing = __instance;
 
 	[HarmonyPatch(typeof(Plant), nameof(Plant.Grow)), HarmonyFinalizer]
 	private static System.Exception Grown(System.Exception __exception)

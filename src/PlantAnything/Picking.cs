@@ -128,7 +128,7 @@ internal static class Picking
 	private static bool Remove(Player __instance, ref bool __result)
 	{
 		if (!Plugin.Running) return true;
-		ItemDrop.ItemData tool = ((Humanoid)__instance).GetRightItem();
+		ItemDrop.ItemData tool = __instance.GetRightItem();
 		if (tool == null || tool.m_shared.m_name != "$item_cultivator") return true;
 
 		// With the cultivator the game's own removal never runs. The result stays false unless a
@@ -147,7 +147,7 @@ internal static class Picking
 		for (int i = 0; i < hits; i++)
 		{
 			// A hit must also be within place distance of the eye, not just within the 50 m ray.
-			if (Hits[i].distance >= best || Vector3.Distance(Hits[i].point, ((Character)__instance).m_eye.position) >= __instance.m_maxPlaceDistance) continue;
+			if (Hits[i].distance >= best || Vector3.Distance(Hits[i].point, __instance.m_eye.position) >= __instance.m_maxPlaceDistance) continue;
 			ZNetView nv = Hits[i].collider.GetComponentInParent<ZNetView>();
 			if (nv == null || !nv.IsValid() || !Planted(nv) || !Plantables.Removable(Utils.GetPrefabName(nv.gameObject), out Piece.Requirement[] r)) continue;
 			nview = nv; cost = r; best = Hits[i].distance;
@@ -157,7 +157,7 @@ internal static class Picking
 
 		if (!PrivateArea.CheckAccess(go.transform.position, 0f, flash: true, wardCheck: false))
 		{
-			((Character)__instance).Message(MessageHud.MessageType.Center, "$msg_privatezone");
+			__instance.Message(MessageHud.MessageType.Center, "$msg_privatezone");
 			return false;
 		}
 
@@ -185,7 +185,7 @@ internal static class Picking
 		nview.ClaimOwnership();
 		ZNetScene.instance.Destroy(go);
 		__instance.FaceLookDirection();
-		((Character)__instance).m_zanim.SetTrigger(tool.m_shared.m_attack.m_attackAnimation);
+		__instance.m_zanim.SetTrigger(tool.m_shared.m_attack.m_attackAnimation);
 		__result = true;
 		return false;
 	}
