@@ -124,7 +124,7 @@ namespace PlantingTools
             // Anything the spots depend on forces a new layout. The half-second timer also catches
             // world changes, such as new plants or wards, that none of these fields show.
             if (Kind != _lastKind || Fill != _lastFill || Rows != _lastRows || Columns != _lastColumns || Plugin.MaxPlants != _lastMax ||
-                !Mathf.Approximately(spacing, _lastSpacing) || Flat2(Root - _lastRoot) > 0.0001f || Vector3.Angle(row, _lastRow) > 0.5f ||
+                !Mathf.Approximately(spacing, _lastSpacing) || FlatSquared(Root - _lastRoot) > 0.0001f || Vector3.Angle(row, _lastRow) > 0.5f ||
                 Quaternion.Angle(Rotation, _lastRotation) > 0.5f || Planter.Queued != _lastQueued || Time.time >= _nextCheck)
             {
                 _lastKind = Kind;
@@ -205,7 +205,7 @@ namespace PlantingTools
                         }
                         Vector3 next = Root + RowStep * ni + ColumnStep * nj;
                         // Both sides are squared horizontal distances; reach was squared above.
-                        if (Flat2(next - Root) <= reach && Ground(next))
+                        if (FlatSquared(next - Root) <= reach && Ground(next))
                         {
                             Open.Enqueue(key);
                         }
@@ -337,10 +337,10 @@ namespace PlantingTools
                     continue;
                 }
                 Vector3 p = view.transform.position;
-                float d = Flat2(p - from);
+                float d = FlatSquared(p - from);
                 // These are squared horizontal distances, so 0.0025 means 0.05 units. The sphere
                 // is three-dimensional, but the limit is measured flat.
-                if ((notAtFrom && d < 0.0025f) || Flat2(p - center) > limit || d >= best)
+                if ((notAtFrom && d < 0.0025f) || FlatSquared(p - center) > limit || d >= best)
                 {
                     continue;
                 }
@@ -362,7 +362,7 @@ namespace PlantingTools
             return v.sqrMagnitude > 1e-8f ? v.normalized : Vector3.forward;
         }
 
-        private static float Flat2(Vector3 v)
+        private static float FlatSquared(Vector3 v)
         {
             return v.x * v.x + v.z * v.z;
         }

@@ -86,7 +86,7 @@ internal static class Harvest {
                 // The first sapling found for a grown crop wins. A later piece growing the same
                 // crop does not replace it.
                 if (grown != null && grown.GetComponent<Pickable>() != null && !SaplingOf.ContainsKey(grown.name)) {
-                    SaplingOf[grown.name] = piece!;
+                    SaplingOf[grown.name] = piece;
                 }
             }
         }
@@ -99,7 +99,7 @@ internal static class Harvest {
             return;
         }
         var cultivator = ObjectDB.instance != null ? ObjectDB.instance.GetItemPrefab("Cultivator") : null;
-        var tool = cultivator != null ? cultivator!.GetComponent<ItemDrop>()?.m_itemData.m_shared.m_buildPieces : null;
+        var tool = cultivator != null ? cultivator.GetComponent<ItemDrop>()?.m_itemData.m_shared.m_buildPieces : null;
         if (tool != null) {
             Learn(tool);
         }
@@ -136,7 +136,7 @@ internal static class Harvest {
         }
         // The root is both the center of the search and how the picked thing itself is left out,
         // since the game's own Interact picks that one.
-        var root = picked!.transform.root;
+        var root = picked.transform.root;
         // At most 4096 colliders are taken, and hits past that are dropped without notice.
         int count = Physics.OverlapSphereNonAlloc(root.position, _radius.Value, Around, Grid.SpaceMask | LayerMask.GetMask("item"));
         Found.Clear();
@@ -224,14 +224,14 @@ internal static class Harvest {
         // zero. Otherwise the picked crop's own sapling is kept.
         if (_replantWhat.Value == Replant.SelectedCrop) {
             var selected = Player.m_localPlayer.m_buildPieces?.GetSelectedPrefab();
-            var sapling = selected != null ? selected!.GetComponent<Plant>() : null;
-            if (sapling != null && sapling!.m_attachDistance <= 0) {
+            var sapling = selected != null ? selected.GetComponent<Plant>() : null;
+            if (sapling != null && sapling.m_attachDistance <= 0) {
                 prefab = selected;
             }
         }
         // Spots are grouped per sapling prefab so each kind is paid for once.
-        if (!ToReplant.TryGetValue(prefab!, out var spots)) {
-            ToReplant[prefab!] = spots = new List<Vector3>();
+        if (!ToReplant.TryGetValue(prefab, out var spots)) {
+            ToReplant[prefab] = spots = new List<Vector3>();
         }
         // This is where the crop stood, which is where its sapling goes back.
         spots.Add(__instance.transform.position);

@@ -55,7 +55,6 @@ internal static class Preview
 	/// every look.
 	/// </summary>
 	private static Matrix4x4[] _batch = new Matrix4x4[1023];
-	private static readonly Vector3 One = Vector3.one;
 
 	private static string _for;
 	private static int _gridVersion = -1;
@@ -190,11 +189,11 @@ internal static class Preview
 			// Index 0 is never drawn.
 			for (int i = 1; i < Grid.Count; i++)
 			{
-				Spot look = Grid.Spots[i];
-				if (look == Spot.Taken) continue;
+				Spot spot = Grid.Spots[i];
+				if (spot == Spot.Taken) continue;
 				// Any spot that is not Ok, NoSeeds or Taken shows as Bad.
-				Look l = look == Spot.Ok ? Look.Ok : look == Spot.NoSeeds ? Look.NoSeeds : Look.Bad;
-				Cells[(int)l].Add(Matrix4x4.TRS(Grid.Positions[i], Grid.Rotation, One));
+				Look l = spot == Spot.Ok ? Look.Ok : spot == Spot.NoSeeds ? Look.NoSeeds : Look.Bad;
+				Cells[(int)l].Add(Matrix4x4.TRS(Grid.Positions[i], Grid.Rotation, Vector3.one));
 			}
 		}
 
@@ -204,7 +203,7 @@ internal static class Preview
 			(Planter.Left == 0 && Cells[(int)Look.Queued].Count > 0))
 		{
 			_planted = Planter.Planted;
-			Planter.CopyQueued(Cells[(int)Look.Queued], One);
+			Planter.CopyQueued(Cells[(int)Look.Queued], Vector3.one);
 		}
 
 		for (int l = 0; l < Cells.Length; l++)

@@ -86,11 +86,11 @@ internal static class Seeds
 		foreach (Container chest in Near(player, take: false))
 		{
 			Inventory inventory = chest.GetInventory();
-			foreach (ItemDrop.ItemData item2 in inventory.GetAllItems())
+			foreach (ItemDrop.ItemData stack in inventory.GetAllItems())
 			{
-				if (item2.m_shared.m_name == item && !StoreRules.IsProtected(inventory, item2))
+				if (stack.m_shared.m_name == item && !StoreRules.IsProtected(inventory, stack))
 				{
-					have += item2.m_stack;
+					have += stack.m_stack;
 				}
 			}
 		}
