@@ -11,7 +11,7 @@ namespace PlantAnything
         /// <summary>
         /// No biome bits set.
         /// </summary>
-        private const Heightmap.Biome Any = 0;
+        private const Heightmap.Biome Any = Heightmap.Biome.None;
 
         /// <summary>
         /// Items and Amounts are parallel arrays. An empty Items means the cost comes from the

@@ -10,7 +10,6 @@ using HarmonyLib;
 using TMPro;
 using UnityEngine;
 using UnityEngine.UI;
-using static Character;
 
 namespace PlantingTools;
 
@@ -283,7 +282,7 @@ public class Plugin : FentetorModule
         var spot = Grid.Spots[i];
         // A spot with any problem refuses the whole click, and missing seeds count only when
         // placing has a cost.
-        if (spot != default && (spot != Spot.NoSeeds || !__instance.m_noPlacementCost))
+        if (spot != Spot.Ok && (spot != Spot.NoSeeds || !__instance.m_noPlacementCost))
           return Refuse(__instance, spot, ref __result);
       }
     // Returning true lets the game's own placement run.
@@ -307,7 +306,7 @@ public class Plugin : FentetorModule
     for (var i = 1; i < Grid.Count; i++)
     {
       var spot = Grid.Spots[i];
-      if (spot == default || spot == Spot.NoSeeds
+      if (spot == Spot.Ok || spot == Spot.NoSeeds
           || !_onlyWhereItGrows.Value && Grid.Bad(spot) && spot != Spot.Invalid && spot != Spot.Blocked)
         rest.Add(Grid.Positions[i]);
     }
@@ -602,7 +601,7 @@ public class Plugin : FentetorModule
     var parts = new List<string>();
     if (Grid.Active)
     {
-      var willGrow = tally[0];
+      var willGrow = tally[(int)Spot.Ok];
       var where = Grid.Fill ? "Fill field" : $"{Grid.Rows} x {Grid.Columns}";
       if (Grid.Snapped)
         where += ", lined up";
@@ -611,16 +610,16 @@ public class Plugin : FentetorModule
       parts.Add($"<color=#B8FFB8>{where}: {willGrow:N0} to plant</color>");
       if (Grid.Note.Length > 0)
         parts.Add("<color=#FFD94D>" + Grid.Note + "</color>");
-      if (tally[1] > 0)
-        parts.Add($"<color=#FFD94D>{tally[1]:N0} no seeds</color>");
-      Add(parts, tally[2], "being planted");
-      Add(parts, tally[3], "not cultivated");
-      Add(parts, tally[5], "no room");
-      Add(parts, tally[6], "no sun");
-      Add(parts, tally[4], "wrong biome");
-      // Tally slots 7 and 8, and likewise 9 and 10, are shown as one reason each.
-      Add(parts, tally[7] + tally[8], "too hot or cold");
-      Add(parts, tally[9] + tally[10], "blocked");
+      if (tally[(int)Spot.NoSeeds] > 0)
+        parts.Add($"<color=#FFD94D>{tally[(int)Spot.NoSeeds]:N0} no seeds</color>");
+      Add(parts, tally[(int)Spot.Taken], "being planted");
+      Add(parts, tally[(int)Spot.NotCultivated], "not cultivated");
+      Add(parts, tally[(int)Spot.NoSpace], "no room");
+      Add(parts, tally[(int)Spot.NoSun], "no sun");
+      Add(parts, tally[(int)Spot.WrongBiome], "wrong biome");
+      // Too hot and too cold, and likewise blocked and invalid, are shown as one reason each.
+      Add(parts, tally[(int)Spot.TooHot] + tally[(int)Spot.TooCold], "too hot or cold");
+      Add(parts, tally[(int)Spot.Blocked] + tally[(int)Spot.Invalid], "blocked");
     }
     var text = string.Join("  ", parts);
     if (Planter.Left > 0)
