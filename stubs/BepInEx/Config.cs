@@ -203,7 +203,7 @@ namespace BepInEx.Configuration
                     text.Append($"{definition.Key} = {value}\n");
                 }
             }
-            Directory.CreateDirectory(Path.GetDirectoryName(ConfigFilePath)!);
+            Directory.CreateDirectory(Path.GetDirectoryName(ConfigFilePath));
             File.WriteAllText(ConfigFilePath, text.ToString());
         }
 
