@@ -1,6 +1,6 @@
 namespace PlantingTools;
 
-/// <summary>What a spot of the grid is, in the order the count's tally reads it.</summary>
+/// <summary>What a spot of the grid is: Ok, or why it is left out.</summary>
 internal enum Spot
 {
   Ok,
